@@ -11,6 +11,13 @@ jeu.AddComponent<EnvMan>();
 jeu.AddComponent<MaterialMan>();
 jeu.AddComponent<ZNetScene>();
 GameObject prefab = ZNetScene.instance.GetPrefab("VikingShip_Ashlands");
-// What the plug-in logs goes to the console, as BepInEx writes it.
+// A ship spawned in the world, and one placed as a ghost, as the building tool does.
 GameObject drakkar = UnityEngine.Object.Instantiate(prefab);
-for (int i = 0; i < 3; i++) Moteur.Image(0.02f);
+ZNetView.m_forceDisableInit = true;
+GameObject fantome = UnityEngine.Object.Instantiate(prefab);
+ZNetView.m_forceDisableInit = false;
+Moteur.Image(0.02f);
+foreach (GameObject navire in new[] { drakkar, fantome })
+  Console.WriteLine(navire.name + (navire == fantome ? " (ghost)" : "") + ": "
+    + string.Join(", ", navire.transform.Find("DrakkarLantern")?.GetComponentsInChildren<Transform>(true).Skip(1).Select(t => t.gameObject.name)
+      ?? new[] { "no lantern" }));

@@ -82,6 +82,16 @@ namespace DrakkarLantern
   }
 
   /// <summary>
+  /// Confie chaque bateau qui s'éveille à <see cref="LanterneDeProue.Equiper"/>, qui ne garde que
+  /// les drakkars d'Ashlands.
+  /// </summary>
+  [HarmonyPatch(typeof(Ship), "Awake")]
+  public static class Ship_Awake_Patch
+  {
+    public static void Postfix(Ship __instance) { LanterneDeProue.Equiper(__instance); }
+  }
+
+  /// <summary>
   /// Les maillages, le matériau et la lueur de la lanterne, tirés des modèles du jeu ; et l'icône
   /// du drakkar au menu de construction.
   /// </summary>
