@@ -11,6 +11,8 @@ jeu.AddComponent<EnvMan>();
 jeu.AddComponent<MaterialMan>();
 jeu.AddComponent<ZNetScene>();
 GameObject prefab = ZNetScene.instance.GetPrefab("VikingShip_Ashlands");
+Console.WriteLine("Menu icon painted: " + (prefab.GetComponent<Piece>().m_icon.texture.name == "DrakkarLantern_icone"));
+
 // A ship spawned in the world, and one placed as a ghost, as the building tool does.
 GameObject drakkar = UnityEngine.Object.Instantiate(prefab);
 ZNetView.m_forceDisableInit = true;
