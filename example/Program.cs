@@ -23,3 +23,21 @@ foreach (GameObject navire in new[] { drakkar, fantome })
   Console.WriteLine(navire.name + (navire == fantome ? " (ghost)" : "") + ": "
     + string.Join(", ", navire.transform.Find("DrakkarLantern")?.GetComponentsInChildren<Transform>(true).Skip(1).Select(t => t.gameObject.name)
       ?? new[] { "no lantern" }));
+
+// A setting changed as a host does: binding the same key returns the entry, whose value is set.
+plugin.Config.Bind("Lantern", "Scale", 1.5f).Value = 2f;
+Console.WriteLine("Scale 2: the lantern is rebuilt, its arm " + drakkar.transform.Find("DrakkarLantern/Potence").localScale.x + " times the dvergr size");
+
+// The drakkar sails forward and rolls; the lantern lags and swings.
+for (int i = 1; i <= 300; i++)
+{
+  drakkar.transform.position += drakkar.transform.forward * (0.2f * Math.Min(i, 50) / 50f);
+  drakkar.transform.rotation = Quaternion.Euler(0f, 0f, 25f * (float)Math.Sin(i * 0.03));
+  Moteur.Image(0.02f);
+  if (i % 50 == 0)
+  {
+    Transform pivot = drakkar.transform.Find("DrakkarLantern/Pivot");
+    double penche = Math.Acos(Math.Clamp(Vector3.Dot(pivot.up, drakkar.transform.up), -1f, 1f)) * 180 / Math.PI;
+    Console.WriteLine("Frame " + i + ": the lantern leans " + penche.ToString("F1") + " degrees from the ship's down");
+  }
+}

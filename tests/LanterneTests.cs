@@ -98,4 +98,122 @@ public class LanterneTests
     LanterneDeProue.Equiper(fantome.GetComponent<Ship>());
     Assert.Null(fantome.GetComponent<LanterneDeProue>());
   }
+
+  [Fact]
+  public void Un_reglage_change_reconstruit_la_lanterne()
+  {
+    GameObject navire = Hote.Navire();
+    Renderer coque = navire.transform.Find("hull").GetComponent<Renderer>();
+    Hote.Avec(Plugin.Active, false, () =>
+    {
+      Assert.Null(Lanterne(navire));
+      Assert.All(navire.GetComponent<LODGroup>().GetLODs(), lod => Assert.Equal(new[] { coque }, lod.renderers));
+    });
+    Assert.Equal(3, navire.GetComponent<LODGroup>().GetLODs()[0].renderers.Length);
+    Hote.Avec(Plugin.AntiBrume, false, () =>
+    {
+      Assert.NotNull(Lanterne(navire).Find("Pivot/Lueur/wisps"));
+      Assert.Empty(Lanterne(navire).GetComponentsInChildren<Demister>(true));
+    });
+    Hote.Avec(Plugin.RayonBrume, 50f, () => Assert.Equal(50f, Lanterne(navire).GetComponentInChildren<ParticleSystemForceField>().endRange));
+    Hote.Avec(Plugin.Taille, 2f, () => Assert.Equal(Vector3.one * 2f, Lanterne(navire).Find("Pivot/Balancier").localScale));
+    Hote.Avec(Plugin.DecalageAvant, 1f, () => Hote.Avec(Plugin.DecalageHaut, -1f,
+      () => Assert.Equal(Modeles.Fixation + new Vector3(0f, -1f, 1f), Lanterne(navire).localPosition)));
+  }
+
+  // How far the lantern leans from the ship's down, and in which direction.
+  static float Penche(GameObject navire) => Hote.Angle(Lanterne(navire).Find("Pivot").up, navire.transform.up);
+  static float PencheAvant(GameObject navire)
+  {
+    Vector3 bas = -Lanterne(navire).Find("Pivot").up;
+    return (float)(Math.Atan2(Vector3.Dot(bas, navire.transform.forward), Vector3.Dot(bas, -navire.transform.up)) * 180 / Math.PI);
+  }
+
+  [Fact]
+  public void La_lanterne_pend_droit_et_se_balance_dans_ses_bornes()
+  {
+    GameObject navire = Hote.Navire();
+    Hote.Images(50);
+    Assert.True(Penche(navire) < 0.1f);
+
+    navire.transform.rotation = Quaternion.Euler(0f, 0f, 30f);
+    Hote.Images(1500);
+    Assert.True(Hote.Angle(-Lanterne(navire).Find("Pivot").up, -Vector3.up) < 1f, "settles plumb");
+    navire.transform.position += new Vector3(0f, 0f, 6f);
+    Hote.Images(1);
+    Assert.True(Penche(navire) < 0.1f, "restarts straight after a jump");
+
+    navire.transform.rotation = Quaternion.Euler(0f, 0f, 80f);
+    Hote.Images(1500);
+    Assert.InRange(Penche(navire), 49.5f, 50.5f);
+
+    Hote.Avec(Plugin.Balance, false, () =>
+    {
+      Hote.Images(1);
+      Assert.Equal(Quaternion.identity, Lanterne(navire).Find("Pivot").localRotation);
+    });
+  }
+
+  [Fact]
+  public void La_lanterne_traine_quand_le_navire_pousse_et_sous_le_vent()
+  {
+    GameObject navire = Hote.Navire();
+    float vitesse = 0f, plusEnArriere = 0f;
+    for (int i = 0; i < 100; i++)
+    {
+      vitesse += 30f * 0.02f;
+      navire.transform.position += navire.transform.forward * vitesse * 0.02f;
+      Hote.Images(1);
+      plusEnArriere = Math.Min(plusEnArriere, PencheAvant(navire));
+    }
+    Assert.InRange(plusEnArriere, -22.01f, -20f);
+
+    GameObject autre = Hote.Navire();
+    EnvMan.instance.m_windForce = new Vector3(5f, 0f, 0f);
+    try
+    {
+      Hote.Images(1500);
+      Assert.InRange(Penche(autre), 15f, 19f);
+    }
+    finally { EnvMan.instance.m_windForce = Vector3.zero; }
+  }
+
+  [Theory]
+  [InlineData("prefab")]
+  [InlineData("maillage")]
+  public void Des_modeles_inutilisables_donnent_un_avertissement_et_aucune_lanterne(string defaut)
+  {
+    GameObject torche = ZNetScene.instance.GetPrefab("piece_groundtorch_mist");
+    MeshFilter filtre = ZNetScene.instance.GetPrefab("piece_dvergr_lantern").transform.Find("New/default").GetComponent<MeshFilter>();
+    Mesh maillage = filtre.sharedMesh;
+    UnityEngine.Object.Destroy(Modeles.Obtenir().Lueur);
+    if (defaut == "prefab") ZNetScene.instance.m_prefabs.Remove("piece_groundtorch_mist");
+    else filtre.sharedMesh = new Mesh { vertices = maillage.vertices.Take(8).ToArray(), triangles = maillage.triangles.Take(36).ToArray() };
+    try
+    {
+      GameObject[] navires = null;
+      string journal = Hote.Journal(() => navires = new[] { Hote.Navire(), Hote.Navire() });
+      Assert.Single(journal.Split('\n'), l => l.StartsWith("[Warning:DrakkarLantern]"));
+      Assert.All(navires, n => Assert.Null(Lanterne(n)));
+    }
+    finally
+    {
+      ZNetScene.instance.m_prefabs["piece_groundtorch_mist"] = torche;
+      filtre.sharedMesh = maillage;
+      typeof(Modeles).GetField("echec", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+    }
+  }
+
+  [Fact]
+  public void Un_modele_en_cache_detruit_est_refait()
+  {
+    Modeles premier = Modeles.Obtenir();
+    Assert.Same(premier, Modeles.Obtenir());
+    UnityEngine.Object.Destroy(premier.Materiau);
+    Modeles second = Modeles.Obtenir();
+    Assert.NotSame(premier, second);
+    UnityEngine.Object.Destroy(second.Lueur);
+    Assert.NotSame(second, Modeles.Obtenir());
+    Assert.NotNull(Lanterne(Hote.Navire()));
+  }
 }
