@@ -75,7 +75,7 @@ public class IconeTests
   [Theory]
   [InlineData(8, 12)]
   [InlineData(16, 0)]
-  public void Des_vitres_introuvables_laissent_leurs_couleurs_avec_un_avertissement(int taille, byte lumiere)
+  public void Des_vitres_impossibles_a_teindre_gardent_leurs_couleurs_avec_un_avertissement(int taille, byte lumiere)
   {
     Material prefab = Prefab();
     Texture emission = prefab.GetTexture("_EmissionMap");
