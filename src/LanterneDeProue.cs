@@ -53,7 +53,7 @@ namespace DrakkarLantern
             {
                 return;
             }
-            if (Utils.GetPrefabName(ship.gameObject) != "VikingShip_Ashlands")
+            if (Utils.GetPrefabName(ship.gameObject) != Modeles.PrefabDrakkar)
             {
                 return;
             }
@@ -121,7 +121,7 @@ namespace DrakkarLantern
             racine.localPosition = Modeles.Fixation + new Vector3(0f, Plugin.DecalageHaut.Value, Plugin.DecalageAvant.Value);
             racine.localRotation = Quaternion.Euler(0f, 90f, 0f);
 
-            Vector3 axe = new Vector3(0.06f - modeles.BaseBras * couche, -modeles.Pivot.y * couche, 0f);
+            Vector3 axe = new Vector3(Modeles.Enfoncement - modeles.BaseBras * couche, -modeles.Pivot.y * couche, 0f);
             Objet("Potence", modeles.Potence, modeles.Materiau, racine, axe, couche);
             pivot = new GameObject("Pivot").transform;
             pivot.SetParent(racine, false);
