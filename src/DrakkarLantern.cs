@@ -253,10 +253,8 @@ namespace DrakkarLantern
 
       // These role lookups assume every vertex in a kept triangle has a component, which holds
       // because roles were built from the triangle indices.
-      Mesh potence = Extraire(mesh, v, t, i => role[ou(i)] == Role.Bras || role[ou(i)] == Role.Jambe, "DrakkarLantern_potence");
-      Mesh lanterne = Extraire(mesh, v, t, i => role[ou(i)] == Role.Balancier, "DrakkarLantern_balancier");
-      Potence = potence;
-      Balancier = lanterne;
+      Potence = Extraire(mesh, v, t, i => role[ou(i)] == Role.Bras || role[ou(i)] == Role.Jambe, "DrakkarLantern_potence");
+      Balancier = Extraire(mesh, v, t, i => role[ou(i)] == Role.Balancier, "DrakkarLantern_balancier");
     }
 
     /// <summary>
@@ -356,7 +354,7 @@ namespace DrakkarLantern
         Color32[] px = Lire(couleur), em = Lire(emission);
         // Glass is any pixel whose brightest emission channel exceeds 20 out of 255. The colour
         // and emission textures must share a size so the same mask indexes both.
-        bool[] vitre = em.Select(c => System.Math.Max(c.r, System.Math.Max(c.g, c.b)) > 20).ToArray();
+        bool[] vitre = em.Select(c => Math.Max(c.r, Math.Max(c.g, c.b)) > 20).ToArray();
         if (!vitre.Any(x => x)) throw new InvalidOperationException("vitres introuvables");
 
         m.SetTexture("_MainTex", Ecrire(Bleuir(px, vitre), couleur, "DrakkarLantern_couleur"));
@@ -514,8 +512,8 @@ namespace DrakkarLantern
       float k = w / 64f;
       int cx = Mathf.RoundToInt(HaloX * k), cy = Mathf.RoundToInt(HaloY * k);
       int rayon = Mathf.CeilToInt(HaloRayon * k);
-      for (int y = Math.Max(0, cy - rayon); y <= System.Math.Min(h - 1, cy + rayon); y++)
-        for (int x = Math.Max(0, cx - rayon); x <= System.Math.Min(w - 1, cx + rayon); x++)
+      for (int y = Math.Max(0, cy - rayon); y <= Math.Min(h - 1, cy + rayon); y++)
+        for (int x = Math.Max(0, cx - rayon); x <= Math.Min(w - 1, cx + rayon); x++)
         {
           float d = Mathf.Sqrt((x - HaloX * k) * (x - HaloX * k) + (y - HaloY * k) * (y - HaloY * k)) / k;
           // Opacity falls off quadratically from 0.62 at the centre to 0 at 6.5 icon units.
@@ -538,7 +536,7 @@ namespace DrakkarLantern
         for (int j = 0; j < Mathf.Max(1, Mathf.RoundToInt(k)); j++)
           for (int i = 0; i < Mathf.Max(1, Mathf.RoundToInt(k)); i++)
             if (Mathf.RoundToInt(x * k) + i < w && Mathf.RoundToInt(y * k) + j < h)
-              Ecrit(Mathf.RoundToInt(x * k) + i, Mathf.RoundToInt(y * k) + j, (Color32)new Color(c.r, c.g, c.b, 1f));
+              Ecrit(Mathf.RoundToInt(x * k) + i, Mathf.RoundToInt(y * k) + j, new Color(c.r, c.g, c.b, 1f));
       }
       foreach ((int lx, int ly, Color lc) in PixelsLanterne()) Pixel(lx, ly, lc);
 

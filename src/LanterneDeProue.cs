@@ -49,7 +49,7 @@ namespace DrakkarLantern
             }
             // A null graphics device means there is no display. The lantern is skipped unless this
             // is explicitly allowed.
-            if (SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null && !SansAffichageAutorise)
+            if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null && !SansAffichageAutorise)
             {
                 return;
             }
@@ -298,17 +298,15 @@ namespace DrakkarLantern
                     // Seul le mouvement relatif au support est amorti.
                     vitesse = vitesseMonde + (vitesse - vitesseMonde) * fondu;
                     Vector3 pf = bob + vitesse * trancheT + poussee * (trancheT * trancheT);
-                    Vector3 pfPrec = supT;
                     // The bob is pulled back onto a sphere of radius longueur around the support,
                     // so the bar keeps its length.
-                    pf = pfPrec + (pf - supT).normalized * longueur;
+                    pf = supT + (pf - supT).normalized * longueur;
                     Vector3 borne = Borner(supT, pf, haut, avant, droite);
                     vitesse = (borne - bob) / trancheT;
                     // Au contact de sa limite, la vitesse relative au support
                     // ne garde que 30 %.
-                    Vector3 tb = borne - pf;
                     // Any gap between the clamped and the free position means the limit was hit.
-                    if (tb.sqrMagnitude > 1e-8f)
+                    if ((borne - pf).sqrMagnitude > 1e-8f)
                     {
                         vitesse = vitesseMonde + (vitesse - vitesseMonde) * 0.3f;
                     }
