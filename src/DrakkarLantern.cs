@@ -234,18 +234,18 @@ namespace DrakkarLantern
       }
 
       List<Bounds> bras = parComposante.Where(kv => role[kv.Key] == Role.Bras).Select(kv => kv.Value).ToList();
-      List<Bounds> verres = parComposante.Where(kv => role[kv.Key] == Role.Balancier).Select(kv => kv.Value).ToList();
+      List<Bounds> morceaux = parComposante.Where(kv => role[kv.Key] == Role.Balancier).Select(kv => kv.Value).ToList();
       // Exactly one arm and at least three lantern pieces are required; any other split throws,
       // and Obtenir then stops retrying.
-      if (bras.Count != 1 || verres.Count < 3)
-        throw new InvalidOperationException(string.Format("forme inattendue : {0} bras, {1} morceaux de lanterne", bras.Count, verres.Count));
+      if (bras.Count != 1 || morceaux.Count < 3)
+        throw new InvalidOperationException(string.Format("forme inattendue : {0} bras, {1} morceaux de lanterne", bras.Count, morceaux.Count));
 
       // The lantern piece reaching highest gives the pivot's x; the pivot's y is the arm's centre
       // height and z is forced to 0.
-      Bounds plaque = verres.OrderByDescending(b => b.max.y).First();
+      Bounds plusHaut = morceaux.OrderByDescending(b => b.max.y).First();
       BaseBras = bras[0].max.x;
 
-      Pivot = new Vector3(plaque.center.x, bras[0].center.y, 0f);
+      Pivot = new Vector3(plusHaut.center.x, bras[0].center.y, 0f);
 
       // The leg is stretched in the shared vertex array before extraction, so the gallows mesh
       // gets the moved vertices. Vertices with no role are skipped here.

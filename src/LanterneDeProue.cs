@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace DrakkarLantern
 {
-    // La lanterne accrochée sous la poupe. Elle reprend la tenue du bateau
+    // La lanterne accrochée à la proue. Elle reprend la tenue du bateau
     // (matériaux et paliers de détail) et se balance avec lui.
     public class LanterneDeProue : MonoBehaviour
     {
@@ -115,19 +115,19 @@ namespace DrakkarLantern
             {
                 return;
             }
-            float couche = Plugin.Taille.Value;
+            float echelle = Plugin.Taille.Value;
             racine = new GameObject("DrakkarLantern").transform;
             racine.SetParent(transform, false);
             racine.localPosition = Modeles.Fixation + new Vector3(0f, Plugin.DecalageHaut.Value, Plugin.DecalageAvant.Value);
             racine.localRotation = Quaternion.Euler(0f, 90f, 0f);
 
-            Vector3 axe = new Vector3(Modeles.Enfoncement - modeles.BaseBras * couche, -modeles.Pivot.y * couche, 0f);
-            Objet("Potence", modeles.Potence, modeles.Materiau, racine, axe, couche);
+            Vector3 axe = new Vector3(Modeles.Enfoncement - modeles.BaseBras * echelle, -modeles.Pivot.y * echelle, 0f);
+            Objet("Potence", modeles.Potence, modeles.Materiau, racine, axe, echelle);
             pivot = new GameObject("Pivot").transform;
             pivot.SetParent(racine, false);
-            pivot.localPosition = axe + modeles.Pivot * couche;
+            pivot.localPosition = axe + modeles.Pivot * echelle;
             // The swinging part is offset by minus the pivot, so it turns about the pivot point.
-            Objet("Balancier", modeles.Balancier, modeles.Materiau, pivot, -modeles.Pivot * couche, couche);
+            Objet("Balancier", modeles.Balancier, modeles.Materiau, pivot, -modeles.Pivot * echelle, echelle);
             if (fantome)
             {
                 // Bateau fantôme : la lanterne passe sur le calque "ghost",
@@ -149,7 +149,7 @@ namespace DrakkarLantern
             {
                 GameObject lueur = Object.Instantiate(modeles.Lueur, pivot, false);
                 lueur.name = "Lueur";
-                lueur.transform.localPosition = (modeles.CentreLanterne - modeles.Pivot) * couche;
+                lueur.transform.localPosition = (modeles.CentreLanterne - modeles.Pivot) * echelle;
                 foreach (ParticleSystemForceField champ in lueur.GetComponentsInChildren<ParticleSystemForceField>(true))
                 {
                     // The force field's end range follows the fog-radius setting.
@@ -170,7 +170,7 @@ namespace DrakkarLantern
 
             // A floor of 0.2 keeps the divisions by longueur in Borner finite when the size
             // setting is tiny.
-            longueur = Mathf.Max(0.2f, (modeles.CentreLanterne - modeles.Pivot).magnitude * couche);
+            longueur = Mathf.Max(0.2f, (modeles.CentreLanterne - modeles.Pivot).magnitude * echelle);
             rendus = racine.GetComponentsInChildren<Renderer>(true);
             Lod(true);
             // Les matériaux de la lanterne suivent la tenue du bateau.
@@ -318,12 +318,12 @@ namespace DrakkarLantern
                 }
                 pivotPrec = pi;
             }
-            Vector3 tl = bob - pi;
-            if (tl.sqrMagnitude > 1e-6f)
+            Vector3 barre = bob - pi;
+            if (barre.sqrMagnitude > 1e-6f)
             {
                 // The rotation is applied on top of the root's rotation, so a bob hanging straight
                 // down gives the rest pose.
-                pivot.rotation = Quaternion.FromToRotation(-haut, tl) * racine.rotation;
+                pivot.rotation = Quaternion.FromToRotation(-haut, barre) * racine.rotation;
             }
         }
 
