@@ -43,6 +43,9 @@ static class Hote
     finally { ZNetView.m_forceDisableInit = false; Moteur.Image(0.02f); }
   }
 
+  /// <summary>The dvergr lantern's model in the game's prefab, which the plug-in cuts up.</summary>
+  internal static GameObject Lampe() => ZNetScene.instance.GetPrefab("piece_dvergr_lantern").transform.Find("New/default").gameObject;
+
   internal static void Images(int nombre) { for (int i = 0; i < nombre; i++) Moteur.Image(0.02f); }
 
   /// <summary>Runs the action with the setting changed as a host changes it, then puts it back.</summary>

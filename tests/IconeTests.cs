@@ -50,7 +50,7 @@ public class IconeTests
     ReveillerScene();
   }
 
-  static Material Prefab() => ZNetScene.instance.GetPrefab("piece_dvergr_lantern").transform.Find("New/default").GetComponent<MeshRenderer>().sharedMaterial;
+  static Material Prefab() => Hote.Lampe().GetComponent<MeshRenderer>().sharedMaterial;
   static Color32[] Pixels(Material m, string nom) => ((Texture2D)m.GetTexture(nom)).GetPixels32();
 
   [Fact]

@@ -77,7 +77,7 @@ public class LanterneTests
     Assert.Single(navire.transform.Cast<Transform>(), t => t.gameObject.name == "DrakkarLantern");
 
     // The lower half of the leg moves 0.193 m along the leg; the arm and the upper half stay.
-    Vector3[] origine = ZNetScene.instance.GetPrefab("piece_dvergr_lantern").transform.Find("New/default").GetComponent<MeshFilter>().sharedMesh.vertices;
+    Vector3[] origine = Hote.Lampe().GetComponent<MeshFilter>().sharedMesh.vertices;
     Vector3[] deplaces = Lanterne(navire).Find("Potence").GetComponent<MeshFilter>().sharedMesh.vertices
       .Where(v => !origine.Contains(v)).ToArray();
     Assert.Equal(4, deplaces.Length);
@@ -184,7 +184,7 @@ public class LanterneTests
   public void Des_modeles_inutilisables_donnent_un_avertissement_et_aucune_lanterne(string defaut)
   {
     GameObject torche = ZNetScene.instance.GetPrefab("piece_groundtorch_mist");
-    MeshFilter filtre = ZNetScene.instance.GetPrefab("piece_dvergr_lantern").transform.Find("New/default").GetComponent<MeshFilter>();
+    MeshFilter filtre = Hote.Lampe().GetComponent<MeshFilter>();
     Mesh maillage = filtre.sharedMesh;
     UnityEngine.Object.Destroy(Modeles.Obtenir().Lueur);
     if (defaut == "prefab") ZNetScene.instance.m_prefabs.Remove("piece_groundtorch_mist");
