@@ -17,8 +17,8 @@ public class ZNetView : MonoBehaviour
 
 public class Ship : MonoBehaviour
 {
-  ZNetView m_nview;
-  void Awake() { m_nview = GetComponent<ZNetView>(); }
+  // Nothing here reads the ship's state; the plug-in patches its Awake.
+  void Awake() { }
 }
 
 public class Piece : MonoBehaviour

@@ -161,8 +161,5 @@ namespace UnityEngine
     }
   }
 
-  public record struct Color32(byte r, byte g, byte b, byte a)
-  {
-    public byte r = r, g = g, b = b, a = a;
-  }
+  public record struct Color32(byte r, byte g, byte b, byte a);
 }
